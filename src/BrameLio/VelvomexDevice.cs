@@ -166,6 +166,22 @@ namespace BrameLio
             return DeviceMenu(0);
         }
 
+        // 设备菜单 (0 下电, 1 上电, 2 复位)
+        [return: MarshalAs(UnmanagedType.U1)]
+        unsafe private bool DeviceMenu(int option)
+        {
+            byte answer;
+            return SendCommand(0x02, (byte)option, &answer, 1) != 0;
+        }
+
+        // 设置单片机保护 (1 保护, 0 解除)
+        [return: MarshalAs(UnmanagedType.U1)]
+        unsafe private bool SetTempProtect(int option)
+        {
+            byte answer;
+            return SendCommand(0x03, (byte)option, &answer, 1) != 0;
+        }
+
         // 关闭连接
         [return: MarshalAs(UnmanagedType.U1)]
         unsafe public bool DisconnectDevice()
@@ -200,6 +216,28 @@ namespace BrameLio
             }
 
             return flag;
+        }
+
+        /// <summary>
+        /// Writes the packet {code, option} to the OUT pipe 0x01 and reads the answer from the IN pipe
+        /// 0x81. The device acknowledges a command by echoing its code as the answer's first byte.
+        /// Codes: 0x01 asks for the parameters, which follow the echo as text, one a line in the order
+        /// that ClearDeviceParam() clears them; 0x02 is DeviceMenu (option 0 off, 1 on, 2 restart);
+        /// 0x03 is SetTempProtect (option 1 protect, 0 release). Returns the answer's length, or 0 when
+        /// a transfer fails or the answer does not acknowledge the command.
+        /// </summary>
+        unsafe private uint SendCommand(byte code, byte option, byte* answer, uint size)
+        {
+            byte* packet = stackalloc byte[] { code, option };
+            uint length = 0;
+            if (Module1.WinUsb_WritePipe(MyWinUSBInterfaceHandle, 0x01, packet, 2, &length, null) == 0
+                || Module1.WinUsb_ReadPipe(MyWinUSBInterfaceHandle, 0x81, answer, size, &length, null) == 0
+                || length == 0 || answer[0] != code)
+            {
+                return 0;
+            }
+
+            return length;
         }
     }
 }
