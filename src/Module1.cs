@@ -65,12 +65,10 @@ internal class Module1
     public static extern unsafe int WinUsb_WritePipe(void* InterfaceHandle, byte PipeID, byte* Buffer, uint BufferLength, uint* LengthTransferred, _OVERLAPPED* Overlapped);
 
     [DllImport("kernel32.dll", EntryPoint = "Sleep", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void Sleep(uint p0);
 
     [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* CreateFileW(char* p0, uint p1, uint p2, _SECURITY_ATTRIBUTES* p3, uint p4, uint p5, void* p6);
 
@@ -79,14 +77,12 @@ internal class Module1
     /// </summary>
     [DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe void free(void* p0);
 
     /// <summary>
     /// Returns null on failure, so check the result before using it.
     /// </summary>
     [DllImport("msvcrt.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe void* malloc(uint p0);
 
@@ -95,7 +91,6 @@ internal class Module1
     /// </summary>
     [DllImport("kernel32.dll", EntryPoint = "GetLastError", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern uint GetLastError();
 
     /// <summary>
@@ -104,7 +99,6 @@ internal class Module1
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
     [DllImport("msvcrt.dll", EntryPoint = "??2@YAPAXI@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe void* @new(uint p0);
 
     /// <summary>
@@ -112,6 +106,5 @@ internal class Module1
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
     [DllImport("kernel32.dll", EntryPoint = "CloseHandle", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     public static extern unsafe int CloseHandle(void* p0);
 }
