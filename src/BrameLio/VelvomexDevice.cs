@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace BrameLio
 {
@@ -11,6 +12,8 @@ namespace BrameLio
         /// </summary>
         unsafe private void* MyWinUSBInterfaceHandle;  // WINUSB接口句柄
         unsafe private void* MyDeviceHandle; // 设备句柄
+        // 设备接口GUID
+        private static readonly Guid MyDeviceInterfaceGuid = new Guid("6f1c2b8e-4d3a-4e59-9a7b-2c5d8e0f1a36");
         private bool checkProgram1;
 
         private bool TRB;
@@ -180,6 +183,80 @@ namespace BrameLio
         {
             byte answer;
             return SendCommand(0x03, (byte)option, &answer, 1) != 0;
+        }
+
+        // 连接设备
+        /// <summary>
+        /// Opens the first present interface of the device's GUID and reads its parameters. The
+        /// handles are kept once both are open; if the parameters can't be read, the connection is
+        /// closed again and the call reports failure.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        unsafe public bool ConnectDevice()
+        {
+            Guid guid = MyDeviceInterfaceGuid;
+            void* invalidHandle = (void*)(nint)(-1);
+            void* device = invalidHandle;
+            void* deviceInfo = Module1.SetupDiGetClassDevsUM((_GUID*)&guid, null, null, 0x12); // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
+            if (deviceInfo == invalidHandle)
+            {
+                return false;
+            }
+
+            _SP_DEVICE_INTERFACE_DATA interfaceData = default;
+            interfaceData.cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DATA);
+            uint size = 0;
+            if (Module1.SetupDiEnumDeviceInterfacesUM(deviceInfo, null, (_GUID*)&guid, 0, &interfaceData) != 0)
+            {
+                Module1.SetupDiGetDeviceInterfaceDetailUM(deviceInfo, &interfaceData, null, 0, &size, null);
+                var detail = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*)Module1.malloc(size);
+                if (detail != null)
+                {
+                    detail->cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DETAIL_DATA_W);
+                    if (Module1.SetupDiGetDeviceInterfaceDetailUM(deviceInfo, &interfaceData, detail, size, null, null) != 0)
+                    {
+                        // GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING,
+                        // FILE_ATTRIBUTE_NORMAL | FILE_FLAG_OVERLAPPED
+                        device = Module1.CreateFileW(detail->DevicePath, 0xC0000000, 3, null, 3, 0x40000080, null);
+                    }
+
+                    Module1.free(detail);
+                }
+            }
+
+            Module1.SetupDiDestroyDeviceInfoListUM(deviceInfo);
+            if (device == invalidHandle)
+            {
+                return false;
+            }
+
+            void* winUsb = null;
+            if (Module1.WinUsb_Initialize(device, &winUsb) == 0)
+            {
+                Module1.CloseHandle(device);
+                return false;
+            }
+
+            MyDeviceHandle = device;
+            MyWinUSBInterfaceHandle = winUsb;
+
+            byte* answer = stackalloc byte[4096];
+            uint length = SendCommand(0x01, 0, answer, 4096);
+            string[] field = (length == 0 ? "" : Encoding.UTF8.GetString(answer + 1, (int)length - 1)).Split('\n', StringSplitOptions.TrimEntries);
+            if (field.Length < 10 || !uint.TryParse(field[6], out deviceID) || !uint.TryParse(field[7], out deviceNumStart)
+                || !uint.TryParse(field[8], out deviceTimeAtConnect) || !byte.TryParse(field[9], out firmDeviceID))
+            {
+                DisconnectDevice();
+                return false;
+            }
+
+            stringDeviceName = field[0];
+            stringDeviceForm = field[1];
+            stringDeviceType = field[2];
+            stringDeviceConnect = field[3];
+            stringDeviceLine = field[4];
+            stringDeviceVersion = field[5];
+            return true;
         }
 
         // 关闭连接
