@@ -43,6 +43,7 @@ public class VelvomexDeviceTests
         var device = new VelvomexDevice();
         Assert.Equal("1.03", device.GetInterfaceVersion());
         Assert.False(device.DisconnectDevice());
+        Assert.False(device.DeviceON());
         AssertNoParameters(device);
     }
 
@@ -77,5 +78,18 @@ public class VelvomexDeviceTests
         Assert.False(device.ConnectDevice());
         AssertNoParameters(device);
         Assert.False(device.DisconnectDevice());
+    }
+
+    [Fact]
+    public void CommandsRunOnConnectedDeviceAndRestartDisconnects()
+    {
+        var device = AttachSample();
+        Assert.True(device.ConnectDevice());
+        Assert.True(device.DeviceON());
+        Assert.True(device.EnableProtect());
+        Assert.True(device.DisableProtect());
+        Assert.True(device.DeviceOFF());
+        Assert.True(device.DeviceRestart());
+        AssertNoParameters(device);
     }
 }
