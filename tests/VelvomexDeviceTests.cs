@@ -91,5 +91,13 @@ public class VelvomexDeviceTests
         Assert.True(device.DeviceOFF());
         Assert.True(device.DeviceRestart());
         AssertNoParameters(device);
+
+        // A second disconnect after the restart must not close the handles that another
+        // connection has since been given.
+        var other = new VelvomexDevice();
+        Assert.True(other.ConnectDevice());
+        Assert.False(device.DisconnectDevice());
+        Assert.True(other.DeviceON());
+        Assert.True(other.DisconnectDevice());
     }
 }

@@ -7,8 +7,7 @@ namespace BrameLio
     public partial class VelvomexDevice
     {
         /// <summary>
-        /// Stays null until an interface is opened, and is set back to null only by the
-        /// constructor.
+        /// Stays null until an interface is opened, and is set back to null by DisconnectDevice.
         /// </summary>
         unsafe private void* MyWinUSBInterfaceHandle;  // WINUSB接口句柄
         unsafe private void* MyDeviceHandle; // 设备句柄
@@ -263,26 +262,31 @@ namespace BrameLio
         [return: MarshalAs(UnmanagedType.U1)]
         unsafe public bool DisconnectDevice()
         {
-            // Starts false, so with no device handle nothing is freed and the call reports
+            // Starts false, so with no handles nothing is freed and the call reports
             // failure.
             bool flag = false;
             try
             {
-                if (MyDeviceHandle != null)
-                {
-                    flag = (Module1.CloseHandle(MyDeviceHandle) != 0);
-                }
-
-                // WinUsb_Free runs only after CloseHandle has succeeded.
-                if (flag && MyWinUSBInterfaceHandle != null)
+                // The WinUSB interface is freed before its device handle is closed, and the device
+                // handle is closed even if freeing the interface failed.
+                if (MyWinUSBInterfaceHandle != null)
                 {
                     flag = (Module1.WinUsb_Free(MyWinUSBInterfaceHandle) != 0);
+                }
+
+                if (MyDeviceHandle != null)
+                {
+                    flag = (Module1.CloseHandle(MyDeviceHandle) != 0) && flag;
                 }
             }
             catch (AccessViolationException)
             {
                 flag = false;
             }
+
+            // Released or not, the handles are never released again.
+            MyWinUSBInterfaceHandle = null;
+            MyDeviceHandle = null;
 
             // Cached parameters are cleared only on full success, so after a failure the getters
             // still return the last values read.
