@@ -66,25 +66,25 @@ internal class Module1
 
     [DllImport("kernel32.dll", EntryPoint = "Sleep", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void Sleep(uint p0);
+    public static extern void Sleep(uint dwMilliseconds);
 
     [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* CreateFileW(char* p0, uint p1, uint p2, _SECURITY_ATTRIBUTES* p3, uint p4, uint p5, void* p6);
+    public static extern unsafe void* CreateFileW(char* lpFileName, uint dwDesiredAccess, uint dwShareMode, _SECURITY_ATTRIBUTES* lpSecurityAttributes, uint dwCreationDisposition, uint dwFlagsAndAttributes, void* hTemplateFile);
 
     /// <summary>
     /// Only memory from malloc in this same runtime may be passed here.
     /// </summary>
     [DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void free(void* p0);
+    public static extern unsafe void free(void* memblock);
 
     /// <summary>
     /// Returns null on failure, so check the result before using it.
     /// </summary>
     [DllImport("msvcrt.dll", EntryPoint = "malloc", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* malloc(uint p0);
+    public static extern unsafe void* malloc(uint size);
 
     /// <summary>
     /// Only meaningful right after a failed call, before any other call can overwrite it.
@@ -99,12 +99,12 @@ internal class Module1
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
     [DllImport("msvcrt.dll", EntryPoint = "??2@YAPAXI@Z", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
-    public static extern unsafe void* @new(uint p0);
+    public static extern unsafe void* @new(uint size);
 
     /// <summary>
     /// Returns nonzero on success, and each handle may be closed only once.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
     [DllImport("kernel32.dll", EntryPoint = "CloseHandle", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
-    public static extern unsafe int CloseHandle(void* p0);
+    public static extern unsafe int CloseHandle(void* hObject);
 }
