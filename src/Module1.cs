@@ -21,36 +21,36 @@ internal class Module1
     /// how much to allocate.
     /// </summary>
     [DllImport("setupapi.dll", CharSet = CharSet.Unicode, EntryPoint = "SetupDiGetDeviceInterfaceDetail", ExactSpelling = false)]
-    public static extern unsafe int SetupDiGetDeviceInterfaceDetailUM(void* DeviceInfoSet, _SP_DEVICE_INTERFACE_DATA* DeviceInterfaceData, _SP_DEVICE_INTERFACE_DETAIL_DATA_W* DeviceInterfaceDetailData, uint DeviceInterfaceDetailDataSize, uint* RequiredSize, _SP_DEVINFO_DATA* DeviceInfoData);
+    public static extern unsafe int SetupDiGetDeviceInterfaceDetail(void* DeviceInfoSet, _SP_DEVICE_INTERFACE_DATA* DeviceInterfaceData, _SP_DEVICE_INTERFACE_DETAIL_DATA_W* DeviceInterfaceDetailData, uint DeviceInterfaceDetailDataSize, uint* RequiredSize, _SP_DEVINFO_DATA* DeviceInfoData);
 
     /// <summary>
     /// The buffer size is in bytes, and RequiredSize reports the bytes needed when the buffer is
     /// too small.
     /// </summary>
     [DllImport("setupapi.dll", CharSet = CharSet.Unicode, EntryPoint = "SetupDiGetDeviceRegistryProperty", ExactSpelling = false)]
-    public static extern unsafe int SetupDiGetDeviceRegistryPropertyUM(void* DeviceInfoSet, _SP_DEVINFO_DATA* DeviceInfoData, uint Property, uint* PropertyRegDataType, byte* PropertyBuffer, uint PropertyBufferSize, uint* RequiredSize);
+    public static extern unsafe int SetupDiGetDeviceRegistryProperty(void* DeviceInfoSet, _SP_DEVINFO_DATA* DeviceInfoData, uint Property, uint* PropertyRegDataType, byte* PropertyBuffer, uint PropertyBufferSize, uint* RequiredSize);
 
     /// <summary>
     /// A zero return ends enumeration, so callers step MemberIndex up from 0 until this fails.
     /// </summary>
     [DllImport("setupapi.dll", CharSet = CharSet.Unicode, EntryPoint = "SetupDiEnumDeviceInfo", ExactSpelling = false)]
-    public static extern unsafe int SetupDiEnumDeviceInfoUM(void* DeviceInfoSet, uint MemberIndex, _SP_DEVINFO_DATA* DeviceInfoData);
+    public static extern unsafe int SetupDiEnumDeviceInfo(void* DeviceInfoSet, uint MemberIndex, _SP_DEVINFO_DATA* DeviceInfoData);
 
     /// <summary>
-    /// Call once per set returned by SetupDiGetClassDevsUM, after the last use of any data taken
+    /// Call once per set returned by SetupDiGetClassDevs, after the last use of any data taken
     /// from it.
     /// </summary>
     [DllImport("setupapi.dll", CharSet = CharSet.Unicode, EntryPoint = "SetupDiDestroyDeviceInfoList", ExactSpelling = false)]
-    public static extern unsafe int SetupDiDestroyDeviceInfoListUM(void* DeviceInfoSet);
+    public static extern unsafe int SetupDiDestroyDeviceInfoList(void* DeviceInfoSet);
 
     [DllImport("setupapi.dll", CharSet = CharSet.Unicode, EntryPoint = "SetupDiEnumDeviceInterfaces", ExactSpelling = false)]
-    public static extern unsafe int SetupDiEnumDeviceInterfacesUM(void* DeviceInfoSet, _SP_DEVINFO_DATA* DeviceInfoData, _GUID* InterfaceClassGuid, uint MemberIndex, _SP_DEVICE_INTERFACE_DATA* DeviceInterfaceData);
+    public static extern unsafe int SetupDiEnumDeviceInterfaces(void* DeviceInfoSet, _SP_DEVINFO_DATA* DeviceInfoData, _GUID* InterfaceClassGuid, uint MemberIndex, _SP_DEVICE_INTERFACE_DATA* DeviceInterfaceData);
 
     /// <summary>
-    /// Returns a device information set that must be released with SetupDiDestroyDeviceInfoListUM.
+    /// Returns a device information set that must be released with SetupDiDestroyDeviceInfoList.
     /// </summary>
     [DllImport("setupapi.dll", CharSet = CharSet.Unicode, EntryPoint = "SetupDiGetClassDevs", ExactSpelling = false)]
-    public static extern unsafe void* SetupDiGetClassDevsUM(_GUID* ClassGuid, char* Enumerator, HWND__* hwndParent, uint Flags);
+    public static extern unsafe void* SetupDiGetClassDevs(_GUID* ClassGuid, char* Enumerator, HWND__* hwndParent, uint Flags);
 
     [DllImport("winusb.dll", CharSet = CharSet.Unicode, EntryPoint = "WinUsb_Free", ExactSpelling = false)]
     public static extern unsafe int WinUsb_Free(void* InterfaceHandle);

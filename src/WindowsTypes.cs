@@ -12,7 +12,7 @@ internal struct _GUID
 }
 
 /// <summary>
-/// cbSize must be set to the size of this structure before SetupDiEnumDeviceInterfacesUM fills it.
+/// cbSize must be set to the size of this structure before SetupDiEnumDeviceInterfaces fills it.
 /// </summary>
 internal struct _SP_DEVICE_INTERFACE_DATA
 {

@@ -196,7 +196,7 @@ namespace BrameLio
             Guid guid = MyDeviceInterfaceGuid;
             void* invalidHandle = (void*)(nint)(-1);
             void* device = invalidHandle;
-            void* deviceInfo = Module1.SetupDiGetClassDevsUM((_GUID*)&guid, null, null, 0x12); // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
+            void* deviceInfo = Module1.SetupDiGetClassDevs((_GUID*)&guid, null, null, 0x12); // DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
             if (deviceInfo == invalidHandle)
             {
                 return false;
@@ -205,14 +205,14 @@ namespace BrameLio
             _SP_DEVICE_INTERFACE_DATA interfaceData = default;
             interfaceData.cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DATA);
             uint size = 0;
-            if (Module1.SetupDiEnumDeviceInterfacesUM(deviceInfo, null, (_GUID*)&guid, 0, &interfaceData) != 0)
+            if (Module1.SetupDiEnumDeviceInterfaces(deviceInfo, null, (_GUID*)&guid, 0, &interfaceData) != 0)
             {
-                Module1.SetupDiGetDeviceInterfaceDetailUM(deviceInfo, &interfaceData, null, 0, &size, null);
+                Module1.SetupDiGetDeviceInterfaceDetail(deviceInfo, &interfaceData, null, 0, &size, null);
                 var detail = (_SP_DEVICE_INTERFACE_DETAIL_DATA_W*)Module1.malloc(size);
                 if (detail != null)
                 {
                     detail->cbSize = (uint)sizeof(_SP_DEVICE_INTERFACE_DETAIL_DATA_W);
-                    if (Module1.SetupDiGetDeviceInterfaceDetailUM(deviceInfo, &interfaceData, detail, size, null, null) != 0)
+                    if (Module1.SetupDiGetDeviceInterfaceDetail(deviceInfo, &interfaceData, detail, size, null, null) != 0)
                     {
                         // GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING,
                         // FILE_ATTRIBUTE_NORMAL | FILE_FLAG_OVERLAPPED
@@ -223,7 +223,7 @@ namespace BrameLio
                 }
             }
 
-            Module1.SetupDiDestroyDeviceInfoListUM(deviceInfo);
+            Module1.SetupDiDestroyDeviceInfoList(deviceInfo);
             if (device == invalidHandle)
             {
                 return false;
